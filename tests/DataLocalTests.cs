@@ -173,9 +173,20 @@ namespace QuavoTia.Tests
             zona.Columns.Add("Z_ESTADO", typeof(string));
             zona.PrimaryKey = new DataColumn[] { zona.Columns["Z_COD"] };
             zona.Rows.Add(5, "Centro", "A");
+            ConexionSql conexion = new ConexionSql();
 
-            Assert.Equal("OK", new ConexionSql().Grabar(zona));
+            Assert.Equal("OK", conexion.Grabar(zona));
             Assert.Equal("Centro", Valor(local, "SELECT Z_NOMBRE FROM ZONA WHERE Z_COD = 5"));
+
+            // A second call on the same ConexionSql, here with an identity key, opens its own
+            // transaction again and matches the row on its key.
+            Insertar("INSERT INTO ZONA VALUES (@p0, @p1, @p2)", 1, "Norte", "A");
+            zona.Columns["Z_COD"].AutoIncrement = true;
+            zona.Rows[0]["Z_NOMBRE"] = "Oeste";
+
+            Assert.Equal("OK", conexion.Grabar(zona));
+            Assert.Equal("Oeste", Valor(local, "SELECT Z_NOMBRE FROM ZONA WHERE Z_COD = 5"));
+            Assert.Equal("Norte", Valor(local, "SELECT Z_NOMBRE FROM ZONA WHERE Z_COD = 1"));
         }
 
         [Fact]

@@ -138,6 +138,16 @@ namespace QuavoTia.Conexion
                 throw new Exception(seguimientoError + "|" + ex.Message);
 
             }
+            finally
+            {
+                // A transaction opened here ends with this call: the next call without one opens
+                // its own again, and the connection it ran on is closed.
+                if (transaccionLocal)
+                {
+                    Transaccion = null;
+                    conexionBDD.Close();
+                }
+            }
 
         }
 
@@ -248,7 +258,7 @@ namespace QuavoTia.Conexion
                         {
                             // Key columns are matched on their Original version, so an edited key
                             // still finds the row that is stored in the database.
-                            if (!dcTemp.AutoIncrement) // condiciones para el update
+                            if (dtcClavePrimaria.Contains(dcTemp)) // condiciones para el update
                             {
                                 strCondicion += "[" + dcTemp.ColumnName + "]=@Original_" + dcTemp.ColumnName + " AND ";
 
