@@ -91,8 +91,7 @@ namespace QuavoTia
         public DataTable EjecutarSql(String sql)
         {
             ConexionSql Conexion = new ConexionSql();
-            DataTable tabla = Conexion.EjecutarSql(sql);
-            return tabla;
+            return Conexion.EjecutarSql(sql);
         }
 
         /// <summary>

@@ -164,9 +164,7 @@ namespace QuavoTia.Conexion
                     conexionBDD = getConection();
 
                 seguimientoError = "despues de descomprimir";
-                DataTable dtProceso = new DataTable();
-
-                dtProceso = TablaProceso;
+                DataTable dtProceso = TablaProceso;
                 seguimientoError = "despues de  dtProceso.ReadXml(sreader)";
                 IDbCommand comandoInsercion = new SqlCeCommand("SELECT * FOM " + dtProceso.TableName, (SqlCeConnection)conexionBDD);
                 IDbCommand comandoActualizar = new SqlCeCommand("SELECT * FOM " + dtProceso.TableName, (SqlCeConnection)conexionBDD);
@@ -389,8 +387,7 @@ namespace QuavoTia.Conexion
         {
             try
             {
-                SqlCeConnection objConection = new SqlCeConnection(CadenaConexion);
-                return objConection;
+                return new SqlCeConnection(CadenaConexion);
             }
             catch (Exception ex)
             {
